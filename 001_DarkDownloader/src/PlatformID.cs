@@ -1,0 +1,9 @@
+namespace DarkNet20.System
+{
+    public enum PlatformID
+    {
+        Windows,
+        Linux,
+        MacOSX
+    }
+}
