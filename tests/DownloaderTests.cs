@@ -36,7 +36,10 @@ public class DownloaderTests
             Downloader downloader = new Downloader();
             File.WriteAllBytes(Path.Combine(remote, "file.bin"), body);
             downloader.Download(server.Url + "file.bin", Path.Combine(local, "file.bin"));
-            Temp.WaitFor(() => downloader.Status != null && downloader.Status.Progress > 0);
+            // A launcher reads the status as soon as the download runs.
+            Assert.True(downloader.IsDownloading);
+            Assert.NotNull(downloader.Status);
+            Temp.WaitFor(() => downloader.Status.Progress > 0);
             Assert.StartsWith("Downloading : ", downloader.Status.Status);
             Temp.WaitFor(() => !downloader.IsDownloading);
             Assert.Equal(body, File.ReadAllBytes(Path.Combine(local, "file.bin")));

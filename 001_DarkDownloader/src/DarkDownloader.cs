@@ -51,6 +51,9 @@ namespace DarkDownloader
                 downloadingThread.Abort();
             }
 
+            // The status exists before IsDownloading is set, so a reader that sees a download running
+            // always finds its status.
+            Status = new DarkDownloaderStatus();
             IsDownloading = true;
 
             // Start a new download thread
@@ -63,8 +66,6 @@ namespace DarkDownloader
                         HasFailed = false;
                         try
                         {
-                            Status = new DarkDownloaderStatus();
-
                             if (redownload)
                             {
                                 DarkNet20.System.IO.File.Delete(destination);

@@ -75,17 +75,17 @@ public class RPlusPatchChecker : SingletonBase<RPlusPatchChecker>
         isAvailable.data = false;
         message.data = string.Empty;
 
-        checker.Run(forced: false, restore: false);
+        checker.Run(redownload: false, repair: false);
 
         yield return new WaitForSeconds(0.2f);
 
         while (true)
         {
-            if (checker.CurrentState == State.Updating || checker.CurrentState == State.Reading)
+            if (checker.CurrentState == State.Running || checker.CurrentState == State.None)
             {
                 yield return null;
             }
-            else if (checker.CurrentState == State.Done)
+            else if (checker.CurrentState == State.Succeed)
             {
                 byte[] latestVersion = Encoding.UTF8.GetBytes(checker.GetGlobalVersion());
                 byte[] currentVersion = Encoding.UTF8.GetBytes(patcher.GetGlobalVersion());
@@ -142,7 +142,7 @@ public class RPlusPatchChecker : SingletonBase<RPlusPatchChecker>
 
     public void CheckUpdate()
     {
-        if (checker.CurrentState == State.Updating)
+        if (checker.CurrentState == State.Running)
         {
             return;
         }

@@ -72,7 +72,7 @@ public class RPlusPatcher : SingletonBase<RPlusPatcher>
         if (launcher.CurrentState != previousState)
         {
 
-            if (launcher.CurrentState == State.Done)
+            if (launcher.CurrentState == State.Succeed)
             {
                 Succeed = true;
 
@@ -119,7 +119,7 @@ public class RPlusPatcher : SingletonBase<RPlusPatcher>
                         }
                         break;
 
-                    case State.Updating:
+                    case State.Running:
                         {
                             if (onRun != null)
                             {
@@ -145,7 +145,7 @@ public class RPlusPatcher : SingletonBase<RPlusPatcher>
     {
         info.globalVersion = launcher.GetGlobalVersion();
         UnityEngine.Debug.Log(info.globalVersion);
-        launcher.Run(forced: false, restore: false);
+        launcher.Run(redownload: false, repair: false);
     }
 
     public void Play()
@@ -165,7 +165,7 @@ public class RPlusPatcher : SingletonBase<RPlusPatcher>
     public void Refair()
     {
         Succeed = false;
-        launcher.Run(forced: false, restore: true);
+        launcher.Run(redownload: false, repair: true);
     }
 
     public void Close()
@@ -184,6 +184,6 @@ public class RPlusPatcher : SingletonBase<RPlusPatcher>
     public void Redownload()
     {
         Succeed = false;
-        launcher.Run(forced: true, restore: false);
+        launcher.Run(redownload: true, repair: false);
     }
 }

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class UITextViewer : MonoBehaviour
+{
+    public string Text { get; set; }
+}
