@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -8,11 +10,33 @@ using Xunit;
 /// </summary>
 public class Scene : IDisposable
 {
+    private class Runner : MonoBehaviour
+    {
+    }
+
+    private readonly TextWriter console = Console.Out;
+
+    /// <summary>
+    /// What the scripts wrote to the engine's log during the test.
+    /// </summary>
+    public readonly StringWriter Log = new StringWriter();
+
     public Scene(string dataPath)
     {
         Engine.DestroyAll();
         Engine.QuitRequested = false;
         Application.dataPath = dataPath;
+        Application.persistentDataPath = dataPath;
+        Console.SetOut(Log);
+    }
+
+    /// <summary>
+    /// Runs a coroutine to its end, as the engine runs it.
+    /// </summary>
+    public void Run(IEnumerator routine)
+    {
+        Coroutine coroutine = (UnityEngine.Object.FindObjectOfType(typeof(Runner)) as Runner ?? Add<Runner>()).StartCoroutine(routine);
+        FramesUntil(() => Engine.Done(coroutine), 60000);
     }
 
     public T Add<T>() where T : Component
@@ -32,6 +56,7 @@ public class Scene : IDisposable
     public void Dispose()
     {
         Engine.DestroyAll();
+        Console.SetOut(console);
     }
 }
 

@@ -103,8 +103,13 @@ public class BluetoothForWindows : BluetoothBase
     public override IEnumerator DoConnect(string portName, Action<string> action)
     {
         isConnectingBluetooth = true;
-        // portName must hold "name\naddress". With fewer than two lines, nameAndAddress[1] throws.
+        // portName must hold "name\naddress"; an entry without an address cannot connect.
         string[] nameAndAddress = portName.SplitNewline();
+        if (nameAndAddress.Length < 2)
+        {
+            action(bool.FalseString);
+            yield break;
+        }
         string portAddress = PlatformPluginsManager.ConvertAddressPrefix(nameAndAddress[1]);
         // The virtual COM port gets 16-byte upload chunks with no pause between them.
         isMicroUSB = nameAndAddress[0] == "NORSALIO Virtual COM Port";

@@ -335,7 +335,7 @@ public abstract class MotionCommanderBase : MonoBehaviour
                 if (SingletonBase<PlatformPluginsManager>.Instance.IsSucceedDownloadBigData == true)
                 {
                     yield return StartCoroutine(PlatformPluginsManager.bluetooth.ReadToAsync(rxString, rxIndex, new string[] { "Success", "Error" }));
-                    if (string.IsNullOrEmpty(rxString.data) == false || rxIndex.data == 0)
+                    if (string.IsNullOrEmpty(rxString.data) == false && rxIndex.data == 0)
                     {
                         this._pageDownloadIsSucceed = true;
                         Debug.Log("Download Succeed");

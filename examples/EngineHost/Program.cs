@@ -18,7 +18,9 @@ using UnityEngine;
 ///   set PATH VALUE | print PATH   write or print a field or property
 ///   key KEYCODE | quit            press a key for one frame | Application.Quit
 /// PATH starts with a type: the scene's component of that type, else its static members. An ARG
-/// "@PATH" is that member's value; "\n" in an ARG is a new line; "1,2,3" fills an array.
+/// "@PATH" is that member's value; "\n" in an ARG is a new line; "1,2,3" fills an array; a number
+/// makes a result holder of that size; a MemoryStream is read from the file named; an
+/// Action<string> prints what it is given after the ARG's text.
 /// At quit or the end of input every object is destroyed and the process ends, as the player does.
 /// </summary>
 public static class Program
@@ -211,6 +213,7 @@ public static class Program
         if (type == typeof(string)) return text;
         if (type.IsEnum) return Enum.Parse(type, text);
         if (type == typeof(MemoryStream)) return new MemoryStream(File.ReadAllBytes(text));
+        if (type == typeof(Action<string>)) return new Action<string>(result => Console.WriteLine(text + " : " + result));
         if (type.IsArray)
         {
             string[] items = text.Length == 0 ? new string[0] : text.Split(',');

@@ -235,10 +235,37 @@ namespace UnityEngine
         public static bool isEditor = false;
         public static bool runInBackground;
 
+        public static RuntimePlatform platform
+        {
+            get
+            {
+                switch (Environment.OSVersion.Platform)
+                {
+                    case PlatformID.Win32NT:
+                        return RuntimePlatform.WindowsPlayer;
+                    case PlatformID.MacOSX:
+                        return RuntimePlatform.OSXPlayer;
+                    default:
+                        return RuntimePlatform.LinuxPlayer;
+                }
+            }
+        }
+
         public static void Quit()
         {
             Engine.QuitRequested = true;
         }
+    }
+
+    public enum RuntimePlatform
+    {
+        OSXEditor,
+        OSXPlayer,
+        WindowsPlayer,
+        WindowsEditor,
+        IPhonePlayer,
+        Android,
+        LinuxPlayer
     }
 
     [AttributeUsage(AttributeTargets.Field)]

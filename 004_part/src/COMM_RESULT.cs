@@ -1,0 +1,9 @@
+public enum COMM_RESULT
+{
+    RX_SUCCESS,
+    RX_TIMEOUT,
+    RX_CORRUPT,
+    TX_SUCCESS,
+    TX_FAIL,
+    UNKNOWN
+}

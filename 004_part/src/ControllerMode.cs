@@ -1,0 +1,5 @@
+public enum ControllerMode
+{
+    Manager,
+    Bootloader
+}

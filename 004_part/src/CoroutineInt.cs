@@ -1,0 +1,4 @@
+public class CoroutineInt
+{
+    public int data;
+}

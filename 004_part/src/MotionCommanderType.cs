@@ -1,0 +1,6 @@
+public enum MotionCommanderType
+{
+    Unknown,
+    Packet,
+    String
+}
