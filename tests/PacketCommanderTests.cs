@@ -4,27 +4,26 @@ using System.Linq;
 using Xunit;
 
 /// <summary>
-/// The packet commander on the serial link, against the controller stand-in.
+/// A commander on the serial link, against the controller stand-in.
 /// </summary>
-[Collection("Engine")]
-public class PacketCommanderTests
+public abstract class CommanderTests
 {
-    private readonly Scene scene = new Scene(Temp.Folder());
-    private MotionPacketCommander commander;
+    protected readonly Scene scene = new Scene(Temp.Folder());
+    protected MotionCommanderBase commander;
 
-    private BluetoothBase Link
+    protected BluetoothBase Link
     {
         get { return PlatformPluginsManager.bluetooth; }
     }
 
-    private bool Connect(string entry)
+    protected bool Connect(string entry)
     {
         bool connected = false;
         scene.Run(Link.DoConnect(entry, result => connected = bool.Parse(result)));
         return connected;
     }
 
-    private void StartEditing(ControllerLink link)
+    protected void StartEditing<T>(ControllerLink link, MotionCommanderType type) where T : MotionCommanderBase
     {
         MotionCommanderBase.controllerPing = null;
         MotionCommanderBase.onLostConnectionLevel1 = null;
@@ -32,26 +31,35 @@ public class PacketCommanderTests
         MotionCommanderBase.ReadErrorCount = 0;
         scene.Add<GUIMain>();
         scene.Add<PlatformPluginsManager>();
-        commander = scene.Add<MotionPacketCommander>();
+        commander = scene.Add<T>();
         Assert.True(Connect(link.Entry));
-        commander.Initialize(SerialPortCTRL.port, MotionCommanderType.Packet);
+        commander.Initialize(SerialPortCTRL.port, type);
         scene.Run(commander.StartEditModeAsync());
     }
 
-    private int[] Run(Func<CoroutineIntArray, System.Collections.IEnumerator> call, int length)
+    protected int[] Run(Func<CoroutineIntArray, System.Collections.IEnumerator> call, int length)
     {
         CoroutineIntArray result = new CoroutineIntArray(length);
         scene.Run(call(result));
         return result.data;
     }
 
-    private int Register(int id, int address)
+    protected int Register(int id, int address)
     {
         CoroutineCommResult result = new CoroutineCommResult();
         CoroutineByteArray data = new CoroutineByteArray(2);
         scene.Run(Link.ReadDxlAsync(result, id, address, 2, data));
         Assert.Equal(COMM_RESULT.RX_SUCCESS, result.data);
         return data.data[0] | data.data[1] << 8;
+    }
+}
+
+[Collection("Engine")]
+public class PacketCommanderTests : CommanderTests
+{
+    private void StartEditing(ControllerLink link)
+    {
+        StartEditing<MotionPacketCommander>(link, MotionCommanderType.Packet);
     }
 
     [Fact]

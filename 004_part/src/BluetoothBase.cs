@@ -149,6 +149,31 @@ public abstract class BluetoothBase
         }
     }
 
+    /// <summary>
+    /// Reads a text-command controller's pose reply: one line of slots by ID, a number or "----"
+    /// for a joint it does not have. Slot i goes to pose.data[i] while the holder has room; "----"
+    /// and missing slots leave the holder's value. No reply in time is a read error.
+    /// </summary>
+    public IEnumerator ReadReturePose(CoroutineIntArray pose)
+    {
+        CoroutineString line = new CoroutineString();
+        yield return mono.StartCoroutine(ReadToAsync(line, null, new string[] { "\n" }));
+        if (line.data.Length == 0)
+        {
+            MotionCommanderBase.OnError(COMM_RESULT.RX_TIMEOUT);
+            yield break;
+        }
+        string[] slots = line.data.Trim().SplitSpace();
+        int value;
+        for (int id = 0; id < slots.Length && id < pose.data.Length; id++)
+        {
+            if (int.TryParse(slots[id], out value))
+            {
+                pose.data[id] = value;
+            }
+        }
+    }
+
     public IEnumerator ChangeControllerMode(ControllerMode mode)
     {
         yield return mono.StartCoroutine(_ReopenMagicString(mode == ControllerMode.Bootloader));

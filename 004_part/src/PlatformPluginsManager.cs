@@ -20,6 +20,15 @@ public class PlatformPluginsManager : SingletonBase<PlatformPluginsManager>
     public bool IsSucceedDownloadBigData { get; private set; }
     public bool IsSucceedStartPacketDownload { get; private set; }
     public bool IsSucceedExitPacketDownload { get; private set; }
+    public bool IsSucceedStartStringEdit { get; private set; }
+    public bool IsSucceedStartStringDownload { get; private set; }
+    public bool IsSucceedExitStringDownload { get; private set; }
+
+    /// <summary>
+    /// A text-command controller's name and version, and its joints as "id:model" entries.
+    /// </summary>
+    public string[] ControllerInfo = new string[2];
+    public string[] JointsInfo = new string[0];
 
     public static bool IsAndroid
     {
@@ -69,6 +78,52 @@ public class PlatformPluginsManager : SingletonBase<PlatformPluginsManager>
     public static string ConvertAddressPrefix(string address)
     {
         return IsWindows && address.StartsWith("COM") ? @"\\.\" + address : address;
+    }
+
+    /// <summary>
+    /// "Info" asks a text-command controller for a line "name version" and a line of its joints,
+    /// "id:model" entries with the model in three digits, separated by spaces. The joints line keeps
+    /// its line end, which the commander cuts from the last model.
+    /// </summary>
+    public IEnumerator RequestStartStringEdit()
+    {
+        CoroutineString info = new CoroutineString();
+        CoroutineString joints = new CoroutineString();
+        // An empty line first ends what the controller runs and any text sent before, as "v0".
+        bluetooth.WriteLineSafe(string.Empty, true);
+        yield return new WaitForSeconds(0.25f);
+        bluetooth.DiscardInBuffer(false);
+        bool written = bluetooth.WriteLineSafe("Info", true);
+        yield return StartCoroutine(bluetooth.ReadToAsync(info, null, new string[] { "\n" }));
+        yield return StartCoroutine(bluetooth.ReadToAsync(joints, null, new string[] { "\n" }));
+        ControllerInfo = info.data.Trim().SplitSpace();
+        JointsInfo = joints.data.TrimEnd('\n').SplitSpace();
+        IsSucceedStartStringEdit = written && ControllerInfo.Length == 2 && joints.data.Length > 0;
+    }
+
+    /// <summary>
+    /// An empty line ends whatever the controller runs.
+    /// </summary>
+    public IEnumerator RequestExitStringEdit()
+    {
+        bluetooth.WriteLineSafe(string.Empty, true);
+        yield break;
+    }
+
+    /// <summary>
+    /// A text-command controller downloads through the same bootloader as a packet one.
+    /// </summary>
+    public IEnumerator RequestStartStringDownload()
+    {
+        yield return StartCoroutine(bluetooth.ChangeControllerMode(ControllerMode.Bootloader));
+        yield return StartCoroutine(RequestStartPacketDownload());
+        IsSucceedStartStringDownload = IsSucceedStartPacketDownload;
+    }
+
+    public IEnumerator RequestExitStringDownload()
+    {
+        yield return StartCoroutine(RequestExitPacketDownload());
+        IsSucceedExitStringDownload = IsSucceedExitPacketDownload;
     }
 
     public IEnumerator RequestDownloadBigData(byte[] bigBuffer)

@@ -5,6 +5,12 @@
 //   itself as ID 200. Each ID has a register table: model number at 0, firmware at 2, torque at 24,
 //   goal position at 30 and speed at 32 (servos); at ID 200 the word at 66 plays page 2 (2, answered
 //   with the text "MTN"), stops (-1) or exits (0) the motion, and 100..151 hold 26 joint offsets.
+// - text lines (the string commander's): "Info" gets "NAME FIRMWARE" and a line of "id:model"
+//   entries (model in three digits); "Get" gets the pose line, 26 slots by ID of the goal position or
+//   "----" for an ID without a servo; "go" with 26 such slots sets the goals given and gets the pose
+//   line; "on IDS" / "off IDS" set the torque and get the pose line; "OSet ID VALUE" sets an offset and
+//   "OGet" gets the offsets line (26 slots); "play 2" plays page 2, ESC (one byte) stops and an
+//   empty line exits the motion. Packets and text share the same servos, offsets and torque.
 // - "CM9X" enters the bootloader: an empty line gets the prompt ">", "ld ADDRESS LENGTH" (hex) gets
 //   "Ready..", then LENGTH bytes and a checksum byte (their sum's low byte) get "Success" or
 //   "Error"; "go" leaves the bootloader.
@@ -88,6 +94,11 @@ public static class Program
                 input.Clear();
             }
         }
+        else if (value == 0x1B && input[0] != 0xFF)
+        {
+            SetWord(ControllerId, 66, 0xFFFF);
+            input.Clear();
+        }
         else if (Encoding.ASCII.GetString(input.ToArray()).EndsWith("CM9X"))
         {
             bootloader = true;
@@ -108,7 +119,50 @@ public static class Program
             if (line.Length == 0) Send("\r\n>");
             else if (words[0] == "ld") { uploadLength = Convert.ToInt32(words[2], 16); Send("Ready..\r\n"); }
             else if (words[0] == "go") bootloader = false;
+            return;
         }
+        IEnumerable<int> servos = tables.Keys.Where(id => id != ControllerId).OrderBy(id => id);
+        switch (words.Length == 0 ? "" : words[0])
+        {
+            case "Info":
+                Send(settings["name"] + " " + settings["firmware"] + "\r\n" + string.Join(" ", servos.Select(id => id + ":" + Word(id, 0).ToString("000")).ToArray()) + "\r\n");
+                break;
+            case "go":
+                for (int id = 0; id < 26 && id + 1 < words.Length; id++)
+                {
+                    if (words[id + 1] != "----" && tables.ContainsKey(id)) SetWord(id, 30, int.Parse(words[id + 1]));
+                }
+                goto case "Get";
+            case "on":
+            case "off":
+                foreach (int id in words.Skip(1).Select(int.Parse).Where(tables.ContainsKey)) tables[id][24] = (byte)(words[0] == "on" ? 1 : 0);
+                goto case "Get";
+            case "Get":
+                Send(Slots(id => tables.ContainsKey(id) ? Word(id, 30).ToString() : "----"));
+                break;
+            case "OSet":
+                SetWord(ControllerId, 100 + 2 * int.Parse(words[1]), int.Parse(words[2]));
+                goto case "OGet";
+            case "OGet":
+                Send(Slots(id => Word(ControllerId, 100 + 2 * id).ToString()));
+                break;
+            case "play":
+                SetWord(ControllerId, 66, int.Parse(words[1]));
+                break;
+            case "":
+                SetWord(ControllerId, 66, 0);
+                break;
+        }
+    }
+
+    private static int Word(int id, int address)
+    {
+        return tables[id][address] | tables[id][address + 1] << 8;
+    }
+
+    private static string Slots(Func<int, string> slot)
+    {
+        return string.Join(" ", Enumerable.Range(0, 26).Select(slot).ToArray()) + "\r\n";
     }
 
     private static void Packet(byte[] packet)
