@@ -65,6 +65,14 @@ public class PlatformPluginsManager : SingletonBase<PlatformPluginsManager>
     }
 
     /// <summary>
+    /// Text whose letters come decomposed (as macOS file names do) composed again.
+    /// </summary>
+    public static string ConvertNfdToNfc(string text)
+    {
+        return text.Normalize(System.Text.NormalizationForm.FormC);
+    }
+
+    /// <summary>
     /// Each serial port as "name\naddress".
     /// </summary>
     public static string[] GetSerialPorts()

@@ -19,7 +19,8 @@ using UnityEngine;
 ///   key KEYCODE | quit            press a key for one frame | Application.Quit
 /// PATH starts with a type: the scene's component of that type, else its static members. An ARG
 /// "@PATH" is that member's value; "\n" in an ARG is a new line; "1,2,3" fills an array; a number
-/// makes a result holder of that size; a MemoryStream is read from the file named; an
+/// makes a result holder of that size; a MemoryStream is read from the file named, a Mesh from the
+/// .obj file named; "1,2,3" makes a vector; an
 /// Action<string> prints what it is given after the ARG's text.
 /// At quit or the end of input every object is destroyed and the process ends, as the player does.
 /// </summary>
@@ -130,24 +131,29 @@ public static class Program
         return found ?? new GameObject(name);
     }
 
+    private static Type FindType(string name)
+    {
+        return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("UnityEngine." + name)).FirstOrDefault(t => t != null);
+    }
+
     private static Type TypeOf(string name)
     {
-        Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+        Type type = FindType(name);
         if (type == null) throw new ArgumentException("no type " + name);
         return type;
     }
 
-    private const BindingFlags Members = BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+    private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
 
     /// <summary>
-    /// What a path without its last member names: a type alone is the scene's component of that
-    /// type, or null with the type for its static members.
+    /// What a path without its last member names: a type (full name, or UnityEngine's without its
+    /// namespace) is the scene's component of that type, or null with the type for its statics.
     /// </summary>
     private static object Owner(string path, out Type type)
     {
-        if (path.IndexOf('.') < 0)
+        type = FindType(path);
+        if (type != null)
         {
-            type = TypeOf(path);
             return typeof(Component).IsAssignableFrom(type) ? UnityEngine.Object.FindObjectOfType(type) : null;
         }
         object owner = Get(path);
@@ -164,7 +170,7 @@ public static class Program
 
     private static object Get(string path)
     {
-        if (path.IndexOf('.') < 0) return Owner(path, out Type _);
+        if (FindType(path) != null) return Owner(path, out Type _);
         object owner = Owner(path, out Type type, out string name);
         FieldInfo field = type.GetField(name, Members);
         return field != null ? field.GetValue(owner) : type.GetProperty(name, Members).GetValue(owner, null);
@@ -213,6 +219,7 @@ public static class Program
         if (type == typeof(string)) return text;
         if (type.IsEnum) return Enum.Parse(type, text);
         if (type == typeof(MemoryStream)) return new MemoryStream(File.ReadAllBytes(text));
+        if (type == typeof(Mesh)) return ObjImporter.ImportFile(text);
         if (type == typeof(Action<string>)) return new Action<string>(result => Console.WriteLine(text + " : " + result));
         if (type.IsArray)
         {
@@ -220,6 +227,11 @@ public static class Program
             Array array = Array.CreateInstance(type.GetElementType(), items.Length);
             for (int i = 0; i < items.Length; i++) array.SetValue(Convert(items[i], type.GetElementType()), i);
             return array;
+        }
+        if (type.IsValueType && !type.IsPrimitive)
+        {
+            // A vector: its numbers, comma separated.
+            return Activator.CreateInstance(type, text.Split(',').Select(n => (object)float.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
         }
         if (!type.IsValueType && !type.IsPrimitive && type != typeof(object))
         {

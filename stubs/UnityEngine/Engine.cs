@@ -158,6 +158,32 @@ namespace UnityEngine
         }
     }
 
+    public static class Screen
+    {
+        public static int width { get; private set; }
+        public static int height { get; private set; }
+
+        static Screen()
+        {
+            SetResolution(1280, 720, false);
+        }
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            Screen.width = width;
+            Screen.height = height;
+        }
+    }
+
+    public sealed class Mesh
+    {
+        public string name = "";
+        public Vector3[] vertices = new Vector3[0];
+        public Vector3[] normals = new Vector3[0];
+        public Vector2[] uv = new Vector2[0];
+        public int[] triangles = new int[0];
+    }
+
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;

@@ -1,6 +1,22 @@
 // Stand-in for the Unity engine (not rebuilt): the vector and math members the scripts call.
 namespace UnityEngine
 {
+    public struct Vector2
+    {
+        public float x, y;
+
+        public Vector2(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public override string ToString()
+        {
+            return "(" + x + ", " + y + ")";
+        }
+    }
+
     public struct Vector3
     {
         public float x, y, z;

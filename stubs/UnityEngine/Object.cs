@@ -62,7 +62,21 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
+        private bool isEnabled = true;
+
+        /// <summary>
+        /// Enabling a component in an active object sends it OnEnable, as the engine does.
+        /// </summary>
+        public bool enabled
+        {
+            get { return isEnabled; }
+            set
+            {
+                bool enabling = value && !isEnabled;
+                isEnabled = value;
+                if (enabling && gameObject.activeInHierarchy) Engine.Send(this, "OnEnable");
+            }
+        }
     }
 
     public class MonoBehaviour : Behaviour
@@ -74,6 +88,19 @@ namespace UnityEngine
         {
             return Engine.Start(this, routine);
         }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh mesh;
+    }
+
+    public class MeshRenderer : Component
+    {
+    }
+
+    public class BoxCollider : Component
+    {
     }
 
     public class Transform : Component
