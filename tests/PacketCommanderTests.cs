@@ -37,6 +37,19 @@ public abstract class CommanderTests
         scene.Run(commander.StartEditModeAsync());
     }
 
+    /// <summary>
+    /// The commander's play, stop and exit callbacks, in the order they fired.
+    /// </summary>
+    protected string calls = "";
+
+    protected void RecordCallbacks()
+    {
+        commander.onRPlay = () => calls += "play ";
+        commander.onRStop = () => calls += "stop ";
+        commander.onRExit = () => calls += "exit";
+        MotionCompiler.lastValidPageNumber = 1;
+    }
+
     protected int[] Run(Func<CoroutineIntArray, System.Collections.IEnumerator> call, int length)
     {
         CoroutineIntArray result = new CoroutineIntArray(length);
@@ -193,11 +206,7 @@ public class PacketCommanderTests : CommanderTests
         using (scene)
         {
             StartEditing(link);
-            string calls = "";
-            commander.onRPlay = () => calls += "play ";
-            commander.onRStop = () => calls += "stop ";
-            commander.onRExit = () => calls += "exit";
-            MotionCompiler.lastValidPageNumber = 1;
+            RecordCallbacks();
             commander.RPlay(new MemoryStream(new byte[512]), 1);
             scene.FramesUntil(() => calls == "play ");
             commander.RStop();

@@ -63,11 +63,7 @@ public class StringCommanderTests : CommanderTests
         using (scene)
         {
             StartEditing(link);
-            string calls = "";
-            commander.onRPlay = () => calls += "play ";
-            commander.onRStop = () => calls += "stop ";
-            commander.onRExit = () => calls += "exit";
-            MotionCompiler.lastValidPageNumber = 1;
+            RecordCallbacks();
             commander.DownloadBucket(new MemoryStream(new byte[512]));
             scene.FramesUntil(() => !commander.IsBusy);
             Assert.Contains("Succeed to download.", scene.Log.ToString());
