@@ -18,10 +18,9 @@ using UnityEngine;
 ///   set PATH VALUE | print PATH   write or print a field or property
 ///   key KEYCODE | quit            press a key for one frame | Application.Quit
 /// PATH starts with a type: the scene's component of that type, else its static members. An ARG
-/// "@PATH" is that member's value; "\n" in an ARG is a new line; "1,2,3" fills an array; a number
-/// makes a result holder of that size; a MemoryStream is read from the file named, a Mesh from the
-/// .obj file named; "1,2,3" makes a vector; an
-/// Action<string> prints what it is given after the ARG's text.
+/// "@PATH" is that member's value; "\n" in an ARG is a new line; "1,2,3" fills an array or makes a
+/// vector; a number makes a result holder of that size; a MemoryStream is read from the file named
+/// and a Mesh from the .obj file named; an Action<string> prints what it gets after the ARG's text.
 /// At quit or the end of input every object is destroyed and the process ends, as the player does.
 /// </summary>
 public static class Program
