@@ -15,6 +15,7 @@ public abstract class BluetoothBase
 {
     public const int ControllerId = 200;
     private const byte BroadcastId = 0xFE;
+    private static readonly byte[] Header = { 0xFF, 0xFF, 0xFD, 0x00 };
     private const byte Ping = 0x01, Read = 0x02, WriteData = 0x03, SyncRead = 0x82, SyncWrite = 0x83, Status = 0x55;
 
     protected MonoBehaviour mono;
@@ -225,7 +226,7 @@ public abstract class BluetoothBase
 
     public IEnumerator ReadDxlAsync(CoroutineCommResult commResult, int id, int address, int length, CoroutineByteArray rxData)
     {
-        if (_Send(commResult, id, Read, new byte[] { Dynamixel.getLowByte(address), Dynamixel.getHighByte(address), Dynamixel.getLowByte(length), Dynamixel.getHighByte(length) }))
+        if (_Send(commResult, id, Read, AddressAndLength(address, length)))
         {
             CoroutineByteArray reply = new CoroutineByteArray(0);
             yield return mono.StartCoroutine(_Receive(commResult, reply));
@@ -259,7 +260,7 @@ public abstract class BluetoothBase
     /// </summary>
     public IEnumerator SyncWriteAsync(CoroutineCommResult commResult, int address, int byteLength, byte[] parameters)
     {
-        byte[] packet = new byte[] { Dynamixel.getLowByte(address), Dynamixel.getHighByte(address), Dynamixel.getLowByte(byteLength), Dynamixel.getHighByte(byteLength) }.Concat(parameters).ToArray();
+        byte[] packet = AddressAndLength(address, byteLength).Concat(parameters).ToArray();
         if (_Send(commResult, BroadcastId, SyncWrite, packet))
         {
             commResult.data = COMM_RESULT.TX_SUCCESS;
@@ -273,7 +274,7 @@ public abstract class BluetoothBase
     /// </summary>
     public IEnumerator SyncReadAsync(CoroutineCommResult commResult, int address, int byteLength, int[] ids, CoroutineIntArray rxData)
     {
-        byte[] packet = new byte[] { Dynamixel.getLowByte(address), Dynamixel.getHighByte(address), Dynamixel.getLowByte(byteLength), Dynamixel.getHighByte(byteLength) }.Concat(ids.Select(i => (byte)i)).ToArray();
+        byte[] packet = AddressAndLength(address, byteLength).Concat(ids.Select(i => (byte)i)).ToArray();
         if (!_Send(commResult, BroadcastId, SyncRead, packet))
         {
             yield break;
@@ -302,6 +303,14 @@ public abstract class BluetoothBase
     }
 
     /// <summary>
+    /// The parameters that start a read, sync read or sync write: address and length, little-endian.
+    /// </summary>
+    private static byte[] AddressAndLength(int address, int length)
+    {
+        return new byte[] { Dynamixel.getLowByte(address), Dynamixel.getHighByte(address), Dynamixel.getLowByte(length), Dynamixel.getHighByte(length) };
+    }
+
+    /// <summary>
     /// Writes an instruction packet; a failed write is TX_FAIL.
     /// </summary>
     private bool _Send(CoroutineCommResult commResult, int id, byte instruction, byte[] parameters)
@@ -326,7 +335,7 @@ public abstract class BluetoothBase
             {
                 packet.Add(readBuffer.Dequeue());
                 // Bytes before the header are dropped.
-                if (packet.Count <= 4 && packet[packet.Count - 1] != new byte[] { 0xFF, 0xFF, 0xFD, 0x00 }[packet.Count - 1])
+                if (packet.Count <= 4 && packet[packet.Count - 1] != Header[packet.Count - 1])
                 {
                     packet.Clear();
                 }
@@ -346,7 +355,7 @@ public abstract class BluetoothBase
     public static byte[] MakePacket(byte id, byte instruction, byte[] parameters)
     {
         int length = parameters.Length + 3;
-        byte[] packet = new byte[] { 0xFF, 0xFF, 0xFD, 0x00, id, (byte)(length & 0xFF), (byte)(length >> 8), instruction }.Concat(parameters).Concat(new byte[2]).ToArray();
+        byte[] packet = Header.Concat(new byte[] { id, (byte)(length & 0xFF), (byte)(length >> 8), instruction }).Concat(parameters).Concat(new byte[2]).ToArray();
         int crc = Crc16(packet, packet.Length - 2);
         packet[packet.Length - 2] = (byte)(crc & 0xFF);
         packet[packet.Length - 1] = (byte)(crc >> 8);
