@@ -51,5 +51,7 @@ public sealed class ControllerLink : IDisposable
             socat.Kill();
             socat.WaitForExit();
         }
+        // A killed socat leaves its link behind.
+        File.Delete(Address);
     }
 }

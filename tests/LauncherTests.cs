@@ -85,18 +85,25 @@ public class LauncherTests
     }
 
     [Fact]
-    public void CancelEndsInCanceled()
+    public void CancelKeepsPartialDownloadForNextRun()
     {
-        store.Add("v1", "a.txt", "a", "b.txt", "b", "c.txt", "c");
-        using (StoreServer server = new StoreServer(store.Root) { BlockPauseMs = 200 })
+        string big = new string('x', 100000) + "end";
+        store.Add("v1", "big.txt", big);
+        using (StoreServer server = new StoreServer(store.Root) { BlockPauseMs = 20 })
         {
             DarkLauncher.DarkLauncher launcher = new DarkLauncher.DarkLauncher(server.Url, local);
             launcher.Run();
-            Temp.WaitFor(() => launcher.CurrentState == State.Running);
+            Temp.WaitFor(() => server.Count("/current/big.txt 200") == 2);
             launcher.Cancel();
             Temp.WaitFor(() => launcher.CurrentState != State.Running);
             Assert.Equal(State.Canceled, launcher.CurrentState);
-            Assert.False(File.Exists(Path.Combine(local, "c.txt")));
+            Assert.False(File.Exists(Path.Combine(local, "big.txt")));
+            Assert.False(File.Exists(Path.Combine(local, ".patcher/versions/big.txt.version")));
+            Assert.True(File.Exists(Path.Combine(local, ".patcher/download/current/big.txt.version")));
+            server.BlockPauseMs = 0;
+            Run(server, State.Succeed);
+            Assert.Equal(big, Local("big.txt"));
+            Assert.Equal(1, server.Count("/current/big.txt 206"));
         }
     }
 

@@ -546,6 +546,9 @@ namespace DarkLauncher
                     }
                 }
 
+                if (isCanceled)
+                    throw new CancelException();
+
                 if (!downloader.HasFailed)
                     return;
 
