@@ -31,12 +31,17 @@ public class DiffTests
     }
 
     [Fact]
-    public void PatchWithUnknownPatcherFails()
+    public void PatchThatCannotBeAppliedFails()
     {
         string current = Temp.Write(folder, "current.txt", "x");
         Temp.Write(folder, "p", "");
         Temp.Write(folder, "p.diffinfo", "DarkDiff.MissingPatcher");
         Assert.False(DiffPatcher.Patch(current, Path.Combine(folder, "p"), Path.Combine(folder, "out.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "out.txt")));
+
+        // An xdelta patch made for another file: xdelta exits with an error.
+        Patch(new XDeltaCreator(), "x");
+        string other = Temp.Write(folder, "other.txt", "another file");
+        Assert.False(DiffPatcher.Patch(other, Path.Combine(folder, "x"), Path.Combine(folder, "out.txt")));
     }
 }

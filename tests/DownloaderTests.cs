@@ -9,17 +9,29 @@ public class DownloaderTests
     private readonly string local = Temp.Folder();
     private readonly byte[] body = Enumerable.Range(0, 25000).Select(i => (byte)(i * 7)).ToArray();
 
-    private string Run(StoreServer server, bool redownload = false)
+    private string Run(StoreServer server, bool redownload = false, Downloader downloader = null)
     {
         File.WriteAllBytes(Path.Combine(remote, "file.bin"), body);
         string destination = Path.Combine(local, "sub", "file.bin");
-        Downloader downloader = new Downloader();
+        downloader = downloader ?? new Downloader();
         downloader.Download(server.Url + "file.bin", destination, redownload);
         Temp.WaitFor(() => !downloader.IsDownloading);
         Assert.False(downloader.HasFailed);
         Assert.StartsWith("Downloaded ", downloader.Status.Status);
         Assert.Equal(body, File.ReadAllBytes(destination));
         return destination;
+    }
+
+    /// <summary>
+    /// Starts a download that the server sends slowly, and waits for its first bytes on disk.
+    /// </summary>
+    private Downloader StartSlow(StoreServer server, string name)
+    {
+        File.WriteAllBytes(Path.Combine(remote, name), body);
+        Downloader downloader = new Downloader();
+        downloader.Download(server.Url + name, Path.Combine(local, name));
+        Temp.WaitFor(() => File.Exists(Path.Combine(local, name)) && new FileInfo(Path.Combine(local, name)).Length > 0);
+        return downloader;
     }
 
     private void Partial(byte[] bytes)
@@ -92,16 +104,24 @@ public class DownloaderTests
     [Fact]
     public void CancelStopsDownload()
     {
-        File.WriteAllBytes(Path.Combine(remote, "file.bin"), body);
-        string destination = Path.Combine(local, "file.bin");
         using (StoreServer server = new StoreServer(remote) { BlockPauseMs = 100 })
         {
-            Downloader downloader = new Downloader();
-            downloader.Download(server.Url + "file.bin", destination);
-            Temp.WaitFor(() => File.Exists(destination) && new FileInfo(destination).Length > 0);
+            Downloader downloader = StartSlow(server, "file.bin");
             downloader.Cancel();
             Temp.WaitFor(() => !downloader.IsDownloading);
-            Assert.True(new FileInfo(destination).Length < body.Length);
+            Assert.True(new FileInfo(Path.Combine(local, "file.bin")).Length < body.Length);
+        }
+    }
+
+    [Fact]
+    public void NewDownloadReplacesRunningOne()
+    {
+        using (StoreServer server = new StoreServer(remote) { BlockPauseMs = 1000 })
+        {
+            Downloader downloader = StartSlow(server, "slow.bin");
+            // The aborted download must not end the new one's status while it runs.
+            server.BlockPauseMs = 20;
+            Run(server, false, downloader);
         }
     }
 

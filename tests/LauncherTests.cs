@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using DarkLauncher;
 using Xunit;
@@ -48,12 +50,38 @@ public class LauncherTests
             Run(server, State.Succeed);
             store.Add("v2", "app.txt", "version two of the program");
             store.Add("v3", "app.txt", "version three of the program");
-            Assert.Equal("v3", Run(server, State.Succeed).GetGlobalVersion());
+            DarkLauncher.DarkLauncher launcher = Run(server, State.Succeed);
+            Assert.Equal("v3", launcher.GetGlobalVersion());
             Assert.Equal("version three of the program", Local("app.txt"));
             // Each download asks twice: once for the size, once for the body.
             Assert.Equal(2, server.Count("/patches/v1/app.txt 200"));
             Assert.Equal(2, server.Count("/patches/v2/app.txt 200"));
             Assert.Equal(2, server.Count("/current/app.txt 200"));
+
+            // The same launcher run again after a new version is out; its state is Running by the
+            // time it asks for the required list.
+            store.Add("v4", "app.txt", "version four of the program");
+            launcher.Run();
+            Temp.WaitFor(() => server.Count("/required_files.txt") == 6 && launcher.CurrentState != State.Running);
+            Assert.Equal("v4", launcher.GetGlobalVersion());
+            Assert.Equal("version four of the program", Local("app.txt"));
+        }
+    }
+
+    [Fact]
+    public void ProgramWithLauncherEnds()
+    {
+        string folder = Temp.Folder();
+        string bin = AppDomain.CurrentDomain.BaseDirectory;
+        string program = Temp.Write(folder, "program.cs", "public static class Program { public static void Main() { new DarkLauncher.DarkLauncher(\"http://127.0.0.1:1/\", \"" + local + "\"); } }");
+        Process.Start(new ProcessStartInfo("mcs", "-r:" + Path.Combine(bin, "DarkLauncher.dll") + " -out:" + program + ".exe " + program) { UseShellExecute = false }).WaitForExit();
+        ProcessStartInfo start = new ProcessStartInfo("mono", program + ".exe") { UseShellExecute = false };
+        start.EnvironmentVariables["MONO_PATH"] = bin;
+        using (Process process = Process.Start(start))
+        {
+            bool ended = process.WaitForExit(20000);
+            if (!ended) process.Kill();
+            Assert.True(ended);
         }
     }
 

@@ -143,9 +143,10 @@ public class PacketCommanderTests : CommanderTests
             StartEditing(link);
             Assert.Equal(new[] { 512, 512, MotionCompiler.MotorInvalidState }, Run(r => commander.GetPose(new[] { 1, 19, 2 }, r), 3));
             Assert.Equal(new[] { 600, 2048, MotionCompiler.MotorInvalidState }, Run(r => commander.SetPose(new[] { 1, 19, 2 }, new[] { 600, 2048, 700 }, r), 3));
-            // |600 - 512| >> 2 is below 32, so 32; the 4096-step joint 19 gets 1024 / 4096 = 0 times.
+            // |600 - 512| >> 2 is below 32, so 32; the 4096-step joint 19 gets |2048 - 512| >> 2 = 384
+            // times 1024 / 4096.
             Assert.Equal(32, Register(1, 32));
-            Assert.Equal(0, Register(19, 32));
+            Assert.Equal(96, Register(19, 32));
             Assert.Equal(new[] { 600, 2048 }, Run(r => commander.GetPose(new[] { 1, 19 }, r), 2));
 
             Assert.Equal(new[] { MotionCompiler.MotorTorqueOff, MotionCompiler.MotorTorqueOff }, Run(r => commander.TorqueOnOff(new[] { 1, 19 }, false, r), 2));
@@ -154,8 +155,13 @@ public class PacketCommanderTests : CommanderTests
             Assert.Equal(1, Register(19, 24));
 
             scene.Run(commander.SetOffset(new[] { 1, 19 }, new[] { 5, -5 }));
-            Assert.Equal(new[] { 5, 1029, 0 }, Run(r => commander.GetOffset(new[] { 1, 19, 3 }, r), 3));
+            Assert.Equal(new[] { 5, -5, 0 }, Run(r => commander.GetOffset(new[] { 1, 19, 3 }, r), 3));
             SerialPortCTRL.closePort();
+
+            int lost = 0;
+            MotionCommanderBase.onLostConnectionLevel2 = () => lost++;
+            Run(r => commander.GetOffset(new[] { 1 }, r), 1);
+            Assert.Equal(1, lost);
         }
     }
 
@@ -196,6 +202,26 @@ public class PacketCommanderTests : CommanderTests
             Assert.Contains("Failed to download.", log);
             Assert.Equal(513, File.ReadAllBytes(MotionCompiler.BinPath).Length);
             Assert.True(GUIMain.IsChanged);
+        }
+    }
+
+    [Fact]
+    public void UploadShorterThanChunkIsSent()
+    {
+        string received = Path.Combine(Temp.Folder(), "received");
+        using (ControllerLink link = new ControllerLink("tee " + received, false))
+        using (scene)
+        {
+            scene.Add<PlatformPluginsManager>();
+            Assert.True(Connect(link.Entry));
+            byte[] upload = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+            string result = null;
+            scene.Run(Link.DoDownloadBigData(upload, r => result = r, sent => { }));
+            Assert.Equal(bool.TrueString, result);
+            // After the "v0" that connecting sends.
+            Temp.WaitFor(() => File.ReadAllBytes(received).Length == 102, 5000);
+            Assert.Equal(upload, File.ReadAllBytes(received).Skip(2));
+            SerialPortCTRL.closePort();
         }
     }
 

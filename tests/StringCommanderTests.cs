@@ -30,6 +30,16 @@ public class StringCommanderTests : CommanderTests
             StartEditing(link);
             Assert.False(commander.IsReady);
         }
+        // A controller that sends its models in fewer than three digits.
+        string device = Temp.Write(Temp.Folder(), "device.sh", "read line; read info; printf 'CM-510 41\\r\\n1:12 19:29\\r\\n'; exec cat >/dev/null\n");
+        using (ControllerLink link = new ControllerLink("sh " + device, false))
+        using (Scene shortModels = new Scene(Temp.Folder()))
+        {
+            StartEditing(link);
+            Assert.True(commander.IsReady);
+            Assert.Equal(new[] { "1 AX-12", "19 MX-28" }, commander.Joints.Select(j => j.id + " " + j.name));
+            SerialPortCTRL.closePort();
+        }
     }
 
     [Fact]

@@ -45,10 +45,12 @@ namespace DarkDownloader
         public void Download(string webpath, string destination, bool redownload = false)
         {
             // Only one download thread is kept per Downloader. Starting a new download aborts the
-            // previous one, and that thread's finally block still runs.
+            // previous one and waits for it to end, so its finally block runs before the new
+            // download begins.
             if (downloadingThread != null)
             {
                 downloadingThread.Abort();
+                downloadingThread.Join();
             }
 
             // The status exists before IsDownloading is set, so a reader that sees a download running
@@ -96,10 +98,12 @@ namespace DarkDownloader
                                 {
                                     // The cancel flag is checked only after a block has been read.
                                     // For that reason, cancelling takes effect at most one block
-                                    // later, and the current block is dropped.
+                                    // later, the current block is dropped and the download counts as
+                                    // failed.
                                     if (isCanceled)
                                     {
                                         data.Close();
+                                        HasFailed = true;
                                         break;
                                     }
 
@@ -180,6 +184,8 @@ namespace DarkDownloader
         {
             webPath = wp;
             destinationPath = dp;
+            // The speed counts only the bytes that this download adds to those already on disk.
+            lastBytes = resumeFileSize;
 
             // The text is built once at the start. OnDownloading replaces it during the transfer,
             // and OnEndDownload replaces it when the download finishes.
@@ -276,10 +282,11 @@ namespace DarkDownloader
             {
                 FtpWebResponse ftpResponse = (FtpWebResponse)response;
 
-                // An FTP reply that says the connection was closed is turned into an exception.
-                // Create then lets it propagate, and the download fails.
+                // An FTP reply that says the connection was closed is closed and turned into an
+                // exception. Create then lets it propagate, and the download fails.
                 if (ftpResponse.StatusCode == FtpStatusCode.ConnectionClosed)
                 {
+                    response.Close();
                     throw new ArgumentException(string.Format("Could not download \"{0}\" - FTP server closed the connection.", url));
                 }
             }
@@ -417,10 +424,10 @@ namespace DarkDownloader
                     // Destination file is bigger than web file, delete it
                     if (result.initFileSize > result.webFileSize)
                     {
-                        // When the partial file is larger than the remote file, it is deleted, but
-                        // initFileSize keeps its old value. As a result, DownloadStream is not
-                        // Stream.Null, and the next open uses FileMode.Create.
+                        // When the partial file is larger than the remote file, it is deleted and the
+                        // download starts from zero; the next open uses FileMode.Create.
                         File.Delete(destination);
+                        result.initFileSize = 0;
                     }
                     // Destination file is smaller than web file...
                     else if (result.initFileSize < result.webFileSize)

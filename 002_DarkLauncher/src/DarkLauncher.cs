@@ -89,10 +89,21 @@ namespace DarkLauncher
                 {
                     while (true)
                     {
-                        isCanceled = false;
+                        Func action = null;
 
-                        if (actions.Count > 0)
-                            actions.Dequeue()();
+                        // Run changes the queue under the same lock. The flag is cleared in the same
+                        // step as the dequeue, so the cancel that Run sends to the run before never
+                        // stops the run it queues.
+                        lock (actions)
+                        {
+                            isCanceled = false;
+
+                            if (actions.Count > 0)
+                                action = actions.Dequeue();
+                        }
+
+                        if (action != null)
+                            action();
                         else
                             Thread.Sleep(10);
                     }
@@ -103,6 +114,9 @@ namespace DarkLauncher
                 }
             }));
 
+            // A background thread lets the process end although the running thread keeps this
+            // launcher, and so its finalizer, from being collected.
+            thread.IsBackground = true;
             thread.Start();
             DebugLogger.Log("Thread has been started.");
         }
@@ -141,13 +155,15 @@ namespace DarkLauncher
         {
             DebugLogger.Log("Adding run operation to queue.");
             Cancel();
-            actions.Clear();
-            actions.Enqueue(() => 
+            lock (actions) actions.Clear();
+            lock (actions) actions.Enqueue(() => 
             {
                 try
                 {
                     DebugLogger.SeparateRegion("Running with redownload : " + redownload + " , repair : " + repair + ".");
                     CurrentState = State.Running;
+                    // Each run asks the store for its current version again.
+                    aquiredWebVersion = false;
 
                     int i = 0;
                     int amount = 0;
@@ -177,6 +193,10 @@ namespace DarkLauncher
                             try
                             {
                                 PatchFile(file);
+                            }
+                            catch (CancelException e)
+                            {
+                                throw e;
                             }
                             catch (Exception e)
                             {
@@ -501,11 +521,12 @@ namespace DarkLauncher
                     string localPatchedPath = localCurrentFile + ".patched";
 
                     DebugLogger.Log("Patching file.");
-                    DiffPatcher.Patch(
+                    if (!DiffPatcher.Patch(
                         localCurrentFile,
                         downloadLocalPatchPath,
                         localPatchedPath
-                    );
+                    ))
+                        throw new Exception("Failed to apply patch " + downloadLocalPatchPath + ".");
 
                     DebugLogger.Log("Moving patched file.");
                     DarkNet20.System.IO.File.Move(localPatchedPath, localCurrentFile);

@@ -147,22 +147,23 @@ namespace DesignerLibrary
 				DarkNet20.System.IO.Directory.Create(text);
 				string text3 = sourcePath.RequiredFiles();
 				DarkNet20.System.IO.Directory.Create(DarkPath.DarkPath.GetDirectoryPath(text3));
-				StreamWriter streamWriter = File.CreateText(text3);
-				// Each file's Directory is repointed at the staging folder after copying, so
-				// Fullpath now reads the staged copy.
-				for (int i = 0; i < files.Length; i++)
+				using (StreamWriter streamWriter = File.CreateText(text3))
 				{
-					files[i].Name = SearchForName(files[i].GetName());
-					DarkNet20.System.IO.File.Copy(files[i].Fullpath, DarkPath.DarkPath.CombinePath(text, files[i].GetName()));
-					files[i].Directory = text;
-					streamWriter.WriteLine(files[i].GetName());
-					if (progress != null)
+					// Each file's Directory is repointed at the staging folder after copying, so
+					// Fullpath now reads the staged copy.
+					for (int i = 0; i < files.Length; i++)
 					{
-						// With 4 files, the second file reports 2/4 * 0.5 = 0.25.
-						progress((float)(i + 1) / (float)files.Length * 0.5f);
+						files[i].Name = SearchForName(files[i].GetName());
+						DarkNet20.System.IO.File.Copy(files[i].Fullpath, DarkPath.DarkPath.CombinePath(text, files[i].GetName()));
+						files[i].Directory = text;
+						streamWriter.WriteLine(files[i].GetName());
+						if (progress != null)
+						{
+							// With 4 files, the second file reports 2/4 * 0.5 = 0.25.
+							progress((float)(i + 1) / (float)files.Length * 0.5f);
+						}
 					}
 				}
-				streamWriter.Close();
 			}
 			catch (Exception ex)
 			{
@@ -190,7 +191,10 @@ namespace DesignerLibrary
 							// The patch turns the previous current file into the staged new file
 							// and is stored under the previous version's name; the sidecar file
 							// records the version it leads to.
-							DiffCreator.Create(xDeltaCreator, sourcePath.CurrentFile(versionFile.GetName()), versionFile.Fullpath, text4);
+							if (!DiffCreator.Create(xDeltaCreator, sourcePath.CurrentFile(versionFile.GetName()), versionFile.Fullpath, text4))
+							{
+								throw new Exception("Failed to create patch for " + versionFile.GetName());
+							}
 							File.WriteAllText(sourcePath.PatchFileVersion(version.Name, versionFile.GetName()), name);
 						}
 						num++;
@@ -256,9 +260,10 @@ namespace DesignerLibrary
 					XmlSerializer xmlSerializer = new XmlSerializer(typeof(Project));
 					DarkNet20.System.IO.Directory.Create(project.Path);
 					// Overwrites any existing project file.
-					StreamWriter streamWriter = new StreamWriter(project.ProjectFilePath, false, Encoding.UTF8);
-					xmlSerializer.Serialize(streamWriter, project);
-					streamWriter.Close();
+					using (StreamWriter streamWriter = new StreamWriter(project.ProjectFilePath, false, Encoding.UTF8))
+					{
+						xmlSerializer.Serialize(streamWriter, project);
+					}
 				}
 			}
 			catch (Exception e)
@@ -277,9 +282,11 @@ namespace DesignerLibrary
 				if (File.Exists(path))
 				{
 					XmlSerializer xmlSerializer = new XmlSerializer(typeof(Project));
-					FileStream fileStream = new FileStream(path, FileMode.Open);
-					Project project = xmlSerializer.Deserialize(fileStream) as Project;
-					fileStream.Close();
+					Project project;
+					using (FileStream fileStream = new FileStream(path, FileMode.Open))
+					{
+						project = xmlSerializer.Deserialize(fileStream) as Project;
+					}
 					// Directory is taken from the file location, because the path is not stored in
 					// the XML.
 					project.m_Path = global::System.IO.Path.GetDirectoryName(path);

@@ -176,9 +176,9 @@ public class BluetoothForWindows : BluetoothBase
         DiscardInBuffer(true);
         ThreadStart ts = delegate
         {
-            // A null buffer, or one shorter than unitSize, sends nothing and still reports
-            // success.
-            if (bigBuffer != null && bigBuffer.Length >= unitSize)
+            // A null or empty buffer sends nothing and still reports success; one shorter than
+            // unitSize goes out whole as the tail.
+            if (bigBuffer != null && bigBuffer.Length > 0)
             {
                 int i = 0;
                 int progress = 0;

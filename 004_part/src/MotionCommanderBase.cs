@@ -190,7 +190,7 @@ public abstract class MotionCommanderBase : MonoBehaviour
     bool _CheckVersion(float mustVersion)
     {
         float retValue;
-        if (float.TryParse(this.VersionName.Trim().Replace(" ", string.Empty), out retValue))
+        if (float.TryParse(this.VersionName.Trim().Replace(" ", string.Empty), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out retValue))
         {
             return retValue >= mustVersion;
         }
@@ -284,8 +284,12 @@ public abstract class MotionCommanderBase : MonoBehaviour
 
         PlatformPluginsManager.bluetooth.DiscardInBuffer(true);
         var pageSize = 512;
-        var startAddress = MotionCommanderBase.GetDownloadAddress(ControllerName) + pageSize * startIndex;
-        if (startAddress == -1)
+        // A controller with no download address cannot take the download.
+        var downloadAddress = -1;
+        try { downloadAddress = MotionCommanderBase.GetDownloadAddress(ControllerName); }
+        catch (KeyNotFoundException) { }
+        var startAddress = downloadAddress + pageSize * startIndex;
+        if (downloadAddress == -1)
         {
             this._pageDownloadIsSucceed = false;
             yield break;

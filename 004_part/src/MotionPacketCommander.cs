@@ -277,7 +277,7 @@ public class MotionPacketCommander : MotionCommanderBase
     for (int i = 0; i < speed.Length; i++)
     {
       // Example: a move of 400 gives 400 >> 2 = 100; with resolution 1024 the factor is 1 and the
-      // speed is 100; with resolution 4096 the factor is 0 and the speed is 0.
+      // speed is 100; with resolution 4096 the factor is 1/4 and the speed is 25.
       int distance = Mathf.Abs(returnPose.data[i] - pose[i]);
       distance = distance >> 2;
       // Short moves are held at a speed of at least 32 before the resolution factor is applied.
@@ -285,8 +285,8 @@ public class MotionPacketCommander : MotionCommanderBase
         distance = 32;
       int idx = GUIMain.Main.modelController.MainModel.GetJointIndex(ids[i]);
       int resolution = GUIMain.Main.modelController.MainModel.Resolutions[idx];
-      int divideReverse = 1024 / resolution;
-      distance *= divideReverse;
+      float divideReverse = 1024f / resolution;
+      distance = (int)(distance * divideReverse);
       speed[i] = distance;
     }
 
@@ -501,8 +501,8 @@ public class MotionPacketCommander : MotionCommanderBase
       yield return StartCoroutine(PlatformPluginsManager.bluetooth.ReadDxlAsync(commResult, 200, 100, maxJointCount * 2, rxData));
       ++tryCount;
     }
-    // Bytes are decoded little-endian even when every read failed, so a failed read gives whatever
-    // rxData still holds.
+    // Bytes are decoded little-endian; when every read failed, the error is raised and the caller's
+    // offsets are left as they were.
     for (int i = 0; i < maxJointCount; i++)
     {
       receivedOffset[i] = (rxData.data[i*2] & 0xFF) | ((rxData.data[i*2+1] & 0xFF) <<8);
@@ -512,14 +512,16 @@ public class MotionPacketCommander : MotionCommanderBase
     {
       Debug.Log(commResult.data);      
       BluetoothBase.PrintData(receivedOffset);
+      OnError(commResult.data);
+      yield break;
     }
     BluetoothBase.PrintData(receivedOffset);
     for (int i = 0; i < ids.Length; i++)
     {
-      if (receivedOffset[ids[i]] < 0)
+      if (receivedOffset[ids[i]] > 1024)
       {
-        // The resolution is looked up by position i, not through GetJointIndex.
-        receivedOffset[ids[i]] =  GUIMain.Main.modelController.MainModel.Resolutions[i] - receivedOffset[ids[i]];
+        // A negative offset was sent as 1024 minus the value (see SetOffset), e.g. 1029 is -5.
+        receivedOffset[ids[i]] =  1024 - receivedOffset[ids[i]];
       }
       retVal.data[i] = receivedOffset[ids[i]];
     }

@@ -210,15 +210,17 @@ public class MotionStringCommander : MotionCommanderBase
       {
         continue;
       }
-      if (!PlatformPluginsManager.bluetooth.WriteLineSafe(string.Format("{0} {1:d} {2:d}", "OSet", id, binary), true))
+      bool written = PlatformPluginsManager.bluetooth.WriteLineSafe(string.Format("{0} {1:d} {2:d}", "OSet", id, binary), true);
+      if (!written)
       {
         OnError(COMM_RESULT.TX_FAIL);
       }
 
-      // The reply is awaited before the next OSet so commands do not overlap; the cache is updated
-      // even if the write failed.
+      // The reply is awaited before the next OSet so commands do not overlap; only a written value
+      // is cached.
       yield return StartCoroutine(PlatformPluginsManager.bluetooth.ReadReturePose(received));
-      prevOffset[id] = binary;
+      if (written)
+        prevOffset[id] = binary;
     }
   }
 
@@ -283,7 +285,7 @@ public class MotionStringCommander : MotionCommanderBase
       int id = -1;
       if (Int32.TryParse(splitdata[0], out id))
       {
-        if (splitdata[1].Length != 3)
+        if (splitdata[1].Length > 3)
         {
           splitdata[1] = splitdata[1].Remove(3);
         }

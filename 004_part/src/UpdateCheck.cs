@@ -48,27 +48,29 @@ public class UpdateCheck : SingletonBase<UpdateCheck>
 
         try
         {
-            Process p = new Process();
+            using (Process p = new Process())
+            {
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.StartInfo.CreateNoWindow = true;
+                p.StartInfo.Verb = "runas";
+                p.StartInfo.UseShellExecute = false;
 
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            p.StartInfo.CreateNoWindow = true;
-            p.StartInfo.Verb = "runas";
-            p.StartInfo.UseShellExecute = false;
+                p.StartInfo.FileName = FullPath;
+                p.StartInfo.Arguments = "/quickcheck /justcheck /noerr";
+                p.EnableRaisingEvents = true;
+                p.Start();
+                p.WaitForExit();
 
-            p.StartInfo.FileName = FullPath;
-            p.StartInfo.Arguments = "/quickcheck /justcheck /noerr";
-            p.EnableRaisingEvents = true;
-            p.Start();
-            p.WaitForExit();
+                int exitCode = p.ExitCode;
 
-            int exitCode = p.ExitCode;
-
-            Debug.Log("ExitCode : " + exitCode);
-            _updateState = (UpdateCondition)exitCode;
+                Debug.Log("ExitCode : " + exitCode);
+                _updateState = (UpdateCondition)exitCode;
+            }
         }
         catch (Exception ex)
         {
             Debug.Log(ex);
+            _updateState = UpdateCondition.Error;
         }
     }
 

@@ -22,9 +22,9 @@ namespace DarkDiff
             currentFile = currentFile.ToPath();
             outputFile = outputFile.ToPath();
 
-            // Comparison ignores case, so "A.dll" and "a.dll" count as the same file and no copy
-            // is made.
-            if (currentFile.ToLower() != outputFile.ToLower())
+            // Comparison ignores case except on Linux, whose file names are case-sensitive, so
+            // elsewhere "A.dll" and "a.dll" count as the same file and no copy is made.
+            if (DarkNet20.System.OS.Platform == DarkNet20.System.PlatformID.Linux ? currentFile != outputFile : currentFile.ToLower() != outputFile.ToLower())
                 System.IO.File.Copy(currentFile, outputFile, true);
             return true;
         }

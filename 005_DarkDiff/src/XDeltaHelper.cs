@@ -104,9 +104,12 @@ namespace DarkDiff
             {
                 using (Process Exe = Process.Start(Info))
                 {
-                    // Waits with no timeout, and the exit code is not checked, so only a failure
-                    // to start raises an exception.
+                    // Waits with no timeout; a failure to start or a non-zero exit code raises an
+                    // exception.
                     Exe.WaitForExit();
+
+                    if (Exe.ExitCode != 0)
+                        throw new Exception("xdelta exited with code " + Exe.ExitCode);
                 }
             }
             catch (Exception ex)

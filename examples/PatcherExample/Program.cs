@@ -51,8 +51,6 @@ public static class Program
             Console.WriteLine(launcher.CurrentState + " : " + launcher.Status + " (" + launcher.Progress.ToString("0.00") + "), global version : " + launcher.GetGlobalVersion());
         }
 
-        // The launcher's worker thread never ends by itself: end the process as its host would.
-        Environment.Exit(0);
         return 0;
     }
 }
