@@ -59,19 +59,17 @@ namespace DesignerLibrary
 			{
 				return "Version name cannot be null!";
 			}
-			char[] invalidFileNameChars = global::System.IO.Path.GetInvalidFileNameChars();
-			for (int i = 0; i < invalidFileNameChars.Length; i++)
+			foreach (char c in System.IO.Path.GetInvalidFileNameChars())
 			{
-				char c = invalidFileNameChars[i];
 				if (versionName.Contains(c.ToString()))
 				{
 					return "Version name contains invaild characters '" + c.ToString() + "'";
 				}
 			}
 			// Names are compared case-insensitively, so "V1" and "v1" collide.
-			foreach (Version m_Version in m_Versions)
+			foreach (Version version in m_Versions)
 			{
-				if (m_Version.Name.ToLower() == versionName.ToLower())
+				if (version.Name.ToLower() == versionName.ToLower())
 				{
 					return "There's alredy version with that name!";
 				}
@@ -81,18 +79,17 @@ namespace DesignerLibrary
 
 		public IEnumerable<Version> GetVersions()
 		{
-			foreach (Version m_Version in m_Versions)
+			foreach (Version version in m_Versions)
 			{
-				yield return m_Version;
+				yield return version;
 			}
 		}
 
 		private string SearchForName(string name)
 		{
-			foreach (Version m_Version in m_Versions)
+			foreach (Version version in m_Versions)
 			{
-				VersionFile[] files = m_Version.Files;
-				foreach (VersionFile versionFile in files)
+				foreach (VersionFile versionFile in version.Files)
 				{
 					// Reuses the casing of a file name already stored in an earlier version, so a
 					// case-only rename maps onto the same stored file and its patches.
@@ -107,12 +104,11 @@ namespace DesignerLibrary
 
 		public void Backup()
 		{
-			string path = Path;
-			string path2 = DarkPath.DarkPath.CombinePath(path, "backup");
+			string backupPath = DarkPath.DarkPath.CombinePath(Path, "backup");
 			// A shallow copy shares the same version list, so the backup records the versions as
 			// they are before the new one is appended.
 			Project project = (Project)MemberwiseClone();
-			project.m_Path = path2;
+			project.m_Path = backupPath;
 			// Clears any earlier backup first, so only one backup is kept.
 			DarkNet20.System.IO.Directory.Delete(project.Path);
 			DarkNet20.System.IO.Directory.Copy(StorePath, project.StorePath);
@@ -135,8 +131,8 @@ namespace DesignerLibrary
 				progress(0f);
 			}
 			SourcePath sourcePath = new SourcePath(StorePath);
-			string text = DarkPath.DarkPath.CombinePath(sourcePath.Source, "current_new");
-			string text2 = DarkPath.DarkPath.CombinePath(sourcePath.Source, "current_old");
+			string newCurrentFolder = DarkPath.DarkPath.CombinePath(sourcePath.Source, "current_new");
+			string oldCurrentFolder = DarkPath.DarkPath.CombinePath(sourcePath.Source, "current_old");
 			try
 			{
 				DarkNet20.System.IO.Directory.Create(sourcePath.Source);
@@ -144,23 +140,23 @@ namespace DesignerLibrary
 				{
 					Backup();
 				}
-				DarkNet20.System.IO.Directory.Create(text);
-				string text3 = sourcePath.RequiredFiles();
-				DarkNet20.System.IO.Directory.Create(DarkPath.DarkPath.GetDirectoryPath(text3));
-				using (StreamWriter streamWriter = File.CreateText(text3))
+				DarkNet20.System.IO.Directory.Create(newCurrentFolder);
+				string requiredFiles = sourcePath.RequiredFiles();
+				DarkNet20.System.IO.Directory.Create(DarkPath.DarkPath.GetDirectoryPath(requiredFiles));
+				using (StreamWriter streamWriter = File.CreateText(requiredFiles))
 				{
 					// Each file's Directory is repointed at the staging folder after copying, so
 					// Fullpath now reads the staged copy.
 					for (int i = 0; i < files.Length; i++)
 					{
 						files[i].Name = SearchForName(files[i].GetName());
-						DarkNet20.System.IO.File.Copy(files[i].Fullpath, DarkPath.DarkPath.CombinePath(text, files[i].GetName()));
-						files[i].Directory = text;
+						DarkNet20.System.IO.File.Copy(files[i].Fullpath, DarkPath.DarkPath.CombinePath(newCurrentFolder, files[i].GetName()));
+						files[i].Directory = newCurrentFolder;
 						streamWriter.WriteLine(files[i].GetName());
 						if (progress != null)
 						{
 							// With 4 files, the second file reports 2/4 * 0.5 = 0.25.
-							progress((float)(i + 1) / (float)files.Length * 0.5f);
+							progress((float)(i + 1) / files.Length * 0.5f);
 						}
 					}
 				}
@@ -175,39 +171,37 @@ namespace DesignerLibrary
 				if (m_Versions.Count > 0)
 				{
 					Version version = m_Versions[m_Versions.Count - 1];
-					string path = sourcePath.PatchFolder(version.Name);
-					DarkNet20.System.IO.Directory.Create(path);
-					int num = 0;
-					VersionFile[] array = files;
-					foreach (VersionFile versionFile in array)
+					DarkNet20.System.IO.Directory.Create(sourcePath.PatchFolder(version.Name));
+					int processed = 0;
+					foreach (VersionFile versionFile in files)
 					{
 						// Files that are new in this version get no patch; only files already in
 						// current are diffed.
 						if (File.Exists(sourcePath.CurrentFile(versionFile.GetName())))
 						{
 							XDeltaCreator xDeltaCreator = new XDeltaCreator();
-							string text4 = sourcePath.PatchFile(version.Name, versionFile.GetName());
-							global::System.IO.Directory.CreateDirectory(DarkPath.DarkPath.GetDirectoryPath(text4));
+							string patchFile = sourcePath.PatchFile(version.Name, versionFile.GetName());
+							Directory.CreateDirectory(DarkPath.DarkPath.GetDirectoryPath(patchFile));
 							// The patch turns the previous current file into the staged new file
 							// and is stored under the previous version's name; the sidecar file
 							// records the version it leads to.
-							if (!DiffCreator.Create(xDeltaCreator, sourcePath.CurrentFile(versionFile.GetName()), versionFile.Fullpath, text4))
+							if (!DiffCreator.Create(xDeltaCreator, sourcePath.CurrentFile(versionFile.GetName()), versionFile.Fullpath, patchFile))
 							{
 								throw new Exception("Failed to create patch for " + versionFile.GetName());
 							}
 							File.WriteAllText(sourcePath.PatchFileVersion(version.Name, versionFile.GetName()), name);
 						}
-						num++;
+						processed++;
 						if (progress != null)
 						{
-							progress((float)num / (float)files.Length * 0.5f + 0.5f);
+							progress((float)processed / files.Length * 0.5f + 0.5f);
 						}
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				throw new Exception("Failed to create patch. Project not corrupted.", ex2);
+				throw new Exception("Failed to create patch. Project not corrupted.", ex);
 			}
 			try
 			{
@@ -215,35 +209,35 @@ namespace DesignerLibrary
 				// new folder is in place.
 				if (m_Versions.Count > 0)
 				{
-					global::System.IO.Directory.Move(sourcePath.CurrentFolder(), text2);
+					Directory.Move(sourcePath.CurrentFolder(), oldCurrentFolder);
 				}
-				global::System.IO.Directory.Move(text, sourcePath.CurrentFolder());
+				Directory.Move(newCurrentFolder, sourcePath.CurrentFolder());
 				for (int j = 0; j < files.Length; j++)
 				{
 					// Checksums and sizes are taken from the files after they are in the current
 					// folder.
 					files[j].Directory = sourcePath.CurrentFolder();
-					DarkNet20.System.IO.Directory.Create(global::System.IO.Path.GetDirectoryName(sourcePath.CurrentFileCrc32(files[j].GetName())));
+					DarkNet20.System.IO.Directory.Create(System.IO.Path.GetDirectoryName(sourcePath.CurrentFileCrc32(files[j].GetName())));
 					File.WriteAllText(sourcePath.CurrentFileCrc32(files[j].GetName()), Crc32.Calculate(files[j].Fullpath));
-					DarkNet20.System.IO.Directory.Create(global::System.IO.Path.GetDirectoryName(sourcePath.CurrentFileSize(files[j].GetName())));
+					DarkNet20.System.IO.Directory.Create(System.IO.Path.GetDirectoryName(sourcePath.CurrentFileSize(files[j].GetName())));
 					File.WriteAllText(sourcePath.CurrentFileSize(files[j].GetName()), new FileInfo(files[j].Fullpath).Length.ToString());
 					File.WriteAllText(sourcePath.CurrentFileVersion(files[j].GetName()), name);
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				throw new Exception("Failed to copy new current and perform finishing operations. Project not corrupted.", ex3);
+				throw new Exception("Failed to copy new current and perform finishing operations. Project not corrupted.", ex);
 			}
 			try
 			{
 				if (m_Versions.Count > 0)
 				{
-					DarkNet20.System.IO.Directory.Delete(text2);
+					DarkNet20.System.IO.Directory.Delete(oldCurrentFolder);
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				throw new Exception("Failed to delete old current. Project not corrupted.", ex4);
+				throw new Exception("Failed to delete old current. Project not corrupted.", ex);
 			}
 			// The version is recorded in memory only after every disk step succeeds; the project
 			// file is not saved here.
@@ -289,7 +283,7 @@ namespace DesignerLibrary
 					}
 					// Directory is taken from the file location, because the path is not stored in
 					// the XML.
-					project.m_Path = global::System.IO.Path.GetDirectoryName(path);
+					project.m_Path = System.IO.Path.GetDirectoryName(path);
 					return project;
 				}
 				// A missing file gives null, not an exception.
