@@ -206,9 +206,9 @@ public class BluetoothForWindows : BluetoothBase
                     }
                     if (bigBuffer.Length > i)
                     {
-                        var nicle = new byte[bigBuffer.Length - i];
-                        Array.Copy(bigBuffer, i, nicle, 0, nicle.Length);
-                        Write(nicle, nicle.Length);
+                        var tail = new byte[bigBuffer.Length - i];
+                        Array.Copy(bigBuffer, i, tail, 0, tail.Length);
+                        Write(tail, tail.Length);
                     }
                 }
                 catch (System.TimeoutException e)

@@ -36,7 +36,6 @@ public abstract class MotionCommanderBase : MonoBehaviour
     public abstract IEnumerator TorqueOnOff(int[] ids, bool onOff, CoroutineIntArray pose);
     public bool IsBusy { get; set; }
     protected bool _enteringEditModeInSucceed, _enteringBootloaderIsSucceed, _pageDownloadIsSucceed;
-    private static Dictionary<string, int> og;
     public bool IsReady
     {
         get { return _isReady && PlatformPluginsManager.bluetooth.IsOpen(); }
@@ -278,7 +277,7 @@ public abstract class MotionCommanderBase : MonoBehaviour
     protected IEnumerator OnDownloadByPlatform(int startIndex, int count, MemoryStream stream)
     {
         _pageDownloadIsSucceed = false;
-        var count2 = count * 2;
+        var halfPageCount = count * 2;
         var prevReadTimeout = PlatformPluginsManager.bluetooth.GetReadTimeout();
         var prevWriteTimeout = PlatformPluginsManager.bluetooth.GetWriteTimeout();
 
@@ -318,12 +317,12 @@ public abstract class MotionCommanderBase : MonoBehaviour
                 var buffer = new byte[halfPageSize];
                 var bigBuffer = new byte[pageSize * count + 1];
                 var offset = 0;
-                for (var ix = 0; ix < count2; ix++)
+                for (var ix = 0; ix < halfPageCount; ix++)
                 {
                     stream.Read(buffer, 0, halfPageSize);
                     foreach (var b in buffer)
                     {
-                        byteSum += (long)b;
+                        byteSum += b;
                     }
                     Array.Copy(buffer, 0, bigBuffer, offset, halfPageSize);
                     offset += halfPageSize;
@@ -351,7 +350,7 @@ public abstract class MotionCommanderBase : MonoBehaviour
                     }
                     if (this._pageDownloadIsSucceed)
                     {
-                        GUIMain.Main.progressWindow.contentLabel.text = string.Format("{0:f1}%", (100f));
+                        GUIMain.Main.progressWindow.contentLabel.text = string.Format("{0:f1}%", 100f);
                     }
                 }
                 else

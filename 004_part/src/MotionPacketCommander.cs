@@ -285,8 +285,8 @@ public class MotionPacketCommander : MotionCommanderBase
         distance = 32;
       int idx = GUIMain.Main.modelController.MainModel.GetJointIndex(ids[i]);
       int resolution = GUIMain.Main.modelController.MainModel.Resolutions[idx];
-      float divideReverse = 1024f / resolution;
-      distance = (int)(distance * divideReverse);
+      float resolutionFactor = 1024f / resolution;
+      distance = (int)(distance * resolutionFactor);
       speed[i] = distance;
     }
 
@@ -383,10 +383,10 @@ public class MotionPacketCommander : MotionCommanderBase
   protected IEnumerator _GetValues(int[] ids, int byteLength, int address, CoroutineIntArray retValue)
   {
     // IDs outside idMask are not sent; their results stay at MotorInvalidState.
-    int[] ids2 = _GetUsableIDs(ids);
+    int[] usableIds = _GetUsableIDs(ids);
     int tryCount = 0;
     CoroutineCommResult commResult = new CoroutineCommResult();
-    CoroutineIntArray rxData = new CoroutineIntArray(ids2.Length);
+    CoroutineIntArray rxData = new CoroutineIntArray(usableIds.Length);
     for (int i = 0; i < rxData.data.Length; i++)
     {
       rxData.data[i] = MotionCompiler.MotorInvalidState;
@@ -399,7 +399,7 @@ public class MotionPacketCommander : MotionCommanderBase
       {
         yield return new WaitForSeconds(0.25f);
       }
-      yield return StartCoroutine(PlatformPluginsManager.bluetooth.SyncReadAsync(commResult, address, byteLength, ids2, rxData));
+      yield return StartCoroutine(PlatformPluginsManager.bluetooth.SyncReadAsync(commResult, address, byteLength, usableIds, rxData));
       ++tryCount;
       ++PlatformPluginsManager.Instance.syncReadTry;
       if(tryCount> 1 )
@@ -413,32 +413,32 @@ public class MotionPacketCommander : MotionCommanderBase
     {
       Debug.LogWarning(commResult.data + ":" + (Address_Dynamixel)address + ":" + PlatformPluginsManager.bluetooth.GetWriteTimeout());
       // Only the first ID with no answer is logged.
-      for (int i = 0; i < ids2.Length; i++)
+      for (int i = 0; i < usableIds.Length; i++)
       {
         if (rxData.data[i] == MotionCompiler.MotorInvalidState)
         {
-          GUIMainBase.Log(GUIMainBase.LogType.Error, string.Format("ID : {0} Time out!" , ids2[i]));
+          GUIMainBase.Log(GUIMainBase.LogType.Error, string.Format("ID : {0} Time out!" , usableIds[i]));
           break;
         }
       }
     }
     // The answers are mapped back to the caller's order so that they line up with ids.
-    if (ids.Length != ids2.Length)
+    if (ids.Length != usableIds.Length)
     {
-      CoroutineIntArray rxData2 = new CoroutineIntArray(ids.Length);
-      for (int i = 0; i < rxData2.data.Length; i++)
+      CoroutineIntArray orderedData = new CoroutineIntArray(ids.Length);
+      for (int i = 0; i < orderedData.data.Length; i++)
       {
-        rxData2.data[i] = MotionCompiler.MotorInvalidState;
+        orderedData.data[i] = MotionCompiler.MotorInvalidState;
       }
-      for (int i = 0; i < ids2.Length; i++)
+      for (int i = 0; i < usableIds.Length; i++)
       {
-        int idx = Array.IndexOf(ids, ids2[i]);
+        int idx = Array.IndexOf(ids, usableIds[i]);
         if (idx >= 0)
         {
-          rxData2.data[idx] = rxData.data[i];
+          orderedData.data[idx] = rxData.data[i];
         }
       }
-      retValue.data = rxData2.data;
+      retValue.data = orderedData.data;
     }
     else
     {
@@ -465,14 +465,14 @@ public class MotionPacketCommander : MotionCommanderBase
     {
       BluetoothBase.PrintData("Write - Offset", offsetPose);
     }
-    int[] offsetPose2 = new int[offsetPose.Length];
+    int[] encodedOffset = new int[offsetPose.Length];
     byte[] txData = new byte[52];
     for (int i = 0; i < ids.Length; i++)
     {
       // Negative offsets are encoded as 1024 minus the value, e.g. -5 becomes 1029.
-      offsetPose2[i] = (offsetPose[i] < 0) ? 1024 - offsetPose[i] : offsetPose[i];
-      txData[ids[i]*2] = Dynamixel.getLowByte(offsetPose2[i]);
-      txData[ids[i] * 2 + 1] = Dynamixel.getHighByte(offsetPose2[i]);
+      encodedOffset[i] = (offsetPose[i] < 0) ? 1024 - offsetPose[i] : offsetPose[i];
+      txData[ids[i]*2] = Dynamixel.getLowByte(encodedOffset[i]);
+      txData[ids[i] * 2 + 1] = Dynamixel.getHighByte(encodedOffset[i]);
     }
     CoroutineCommResult commResult = new CoroutineCommResult();
     yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteDxlAsnyc(commResult, 200, 100, txData.Length ,txData));

@@ -43,15 +43,15 @@ public static class RPlusPath
             if (PlatformPluginsManager.IsWindows)
             {
                 // let remove drive on cd.
-                List<string> drived = new List<string>(Directory.GetLogicalDrives());
-                for (int i = drived.Count - 1; i >= 0; i--)
+                List<string> drives = new List<string>(Directory.GetLogicalDrives());
+                for (int i = drives.Count - 1; i >= 0; i--)
                 {
-                    if (Win32.GetDriveType(drived[i]) == 5)
+                    if (Win32.GetDriveType(drives[i]) == 5)
                     {
-                        drived.Remove(drived[i]);
+                        drives.Remove(drives[i]);
                     }
                 }
-                return drived.ToArray();
+                return drives.ToArray();
             }
             else
             if (PlatformPluginsManager.IsOSX)

@@ -19,9 +19,9 @@ public class Test1 : MonoBehaviour {
 		if (Input.GetKeyUp(KeyCode.Alpha2))
 		{
 			GameObject test = new GameObject("1");
-			MeshFilter a = test.AddComponent<MeshFilter>();
-			MeshRenderer r = test.AddComponent<MeshRenderer>();
-			a.mesh = ObjImporter.ImportFile(Application.dataPath + "/Test.mc");
+			MeshFilter meshFilter = test.AddComponent<MeshFilter>();
+			test.AddComponent<MeshRenderer>();
+			meshFilter.mesh = ObjImporter.ImportFile(Application.dataPath + "/Test.mc");
 		}
 	}
 }
