@@ -146,8 +146,6 @@ namespace DarkDownloader
 
             downloadingThread.Start();
         }
-
-        private delegate void Func();
     }
     
     /// <summary>
@@ -344,9 +342,9 @@ namespace DarkDownloader
 	
 	            if (request is HttpWebRequest)
 	            {
-	                ((request as HttpWebRequest)).KeepAlive = true;
-	                ((request as HttpWebRequest)).ProtocolVersion = HttpVersion.Version11;
-	                ((request as HttpWebRequest)).ServicePoint.ConnectionLimit = 3;
+	                (request as HttpWebRequest).KeepAlive = true;
+	                (request as HttpWebRequest).ProtocolVersion = HttpVersion.Version11;
+	                (request as HttpWebRequest).ServicePoint.ConnectionLimit = 3;
 	            }
 	
 				return request;

@@ -171,7 +171,7 @@ namespace DarkLauncher
                     foreach (var file in GetRequiredFiles(out amount))
                     {
                         DebugLogger.SeparateRegion("Processing " + file + ".");
-                        Progress = (float)i / (float)amount;
+                        Progress = (float)i / amount;
                         Status = "Processing " + file + " (" + (i + 1).ToString() + "/" + amount.ToString() + ")";
 
                         string localFile = localPath.File(file);

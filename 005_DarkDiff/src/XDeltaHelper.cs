@@ -11,22 +11,22 @@ namespace DarkDiff
         {
             get
             {
-                string os = "xdelta3";
+                string name = "xdelta3";
                 // The 64-bit binary name gets the prefix "64_", e.g. "64_xdelta3_win.exe".
-                if (IntPtr.Size == 8) os = "64_" + os;
+                if (IntPtr.Size == 8) name = "64_" + name;
 
                 switch (DarkNet20.System.OS.Platform)
                 {
                     case DarkNet20.System.PlatformID.Windows:
-                        os += "_win.exe";
+                        name += "_win.exe";
                         break;
                     case DarkNet20.System.PlatformID.Linux:
-                        os += "_linux";
+                        name += "_linux";
                         break;
                     case DarkNet20.System.PlatformID.MacOSX:
                         // This branch replaces the whole name, so on Mac the same binary is used
                         // whatever the process bitness.
-                        os = "64_xdelta3_mac";
+                        name = "64_xdelta3_mac";
                         break;
                     default:
                         throw new Exception("Unrecognized operation system : " + Environment.OSVersion.Platform);
@@ -35,7 +35,7 @@ namespace DarkDiff
 
                 // The binary is expected in an "xdelta" folder next to the assembly holding
                 // XDeltaHelper.
-                return DarkPath.DarkPath.CombinePath(DarkPath.DarkPath.CombinePath(DarkNet20.System.IO.AssemblyDirectory.Get(typeof(XDeltaHelper).Assembly), "xdelta"), os);
+                return DarkPath.DarkPath.CombinePath(DarkPath.DarkPath.CombinePath(DarkNet20.System.IO.AssemblyDirectory.Get(typeof(XDeltaHelper).Assembly), "xdelta"), name);
             }
         }
 
