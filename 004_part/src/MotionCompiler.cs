@@ -10,7 +10,7 @@ public static class MotionCompiler
 {
     public const int MotorInvalidState = -1;
     public const int MotorTorqueOff = -2;
-    private const int jointSlots = 26;
+    public const int JointSlots = 26;
 
     /// <summary>
     /// The last page the compiled motion uses; the compiler sets it.
@@ -30,14 +30,14 @@ public static class MotionCompiler
 
     public static int[] ZeroPose
     {
-        get { return new int[jointSlots]; }
+        get { return new int[JointSlots]; }
     }
 
     public static int[] InvalidPose
     {
         get
         {
-            int[] pose = new int[jointSlots];
+            int[] pose = new int[JointSlots];
             for (int i = 0; i < pose.Length; i++)
             {
                 pose[i] = MotorInvalidState;

@@ -73,12 +73,12 @@ public class MotionPacketCommander : MotionCommanderBase
         foreach (PingInfo p in infoList.data)
         {
           // ID 200 is the controller itself, not a joint.
-          if(p.id == 200)
+          if(p.id == BluetoothBase.ControllerId)
            continue;
           string partName = MotionCompiler.GetModelName(p.id, p.modelNumber);
           // Only IDs below 26 become joints, which keeps them inside the 26-slot arrays indexed by
           // ID.
-          if (!string.IsNullOrEmpty(partName) && p.id < 26)
+          if (!string.IsNullOrEmpty(partName) && p.id < MotionCompiler.JointSlots)
           {
             Joints.Add(new Motion2.Joint(p.id, partName));
           }
@@ -156,7 +156,7 @@ public class MotionPacketCommander : MotionCommanderBase
 
       Debug.LogWarning("RPLAY PACKET !!");
       // Writes a word to address 66 of the controller: 2 plays the page, -1 stops and 0 exits.
-      yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteWordDxlAsync(commResult, 200, 66, 2));
+      yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteWordDxlAsync(commResult, BluetoothBase.ControllerId, 66, 2));
       Debug.LogWarning("  - Sended!!");
 
       if (commResult.data == COMM_RESULT.TX_FAIL)
@@ -192,7 +192,7 @@ public class MotionPacketCommander : MotionCommanderBase
     Debug.Log("OnRStop"); 
     IsBusy = true;
     CoroutineCommResult commResult = new CoroutineCommResult();
-    yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteWordDxlAsync(commResult, 200, 66, -1));
+    yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteWordDxlAsync(commResult, BluetoothBase.ControllerId, 66, -1));
 
     if (commResult.data == COMM_RESULT.RX_SUCCESS)
     {
@@ -211,7 +211,7 @@ public class MotionPacketCommander : MotionCommanderBase
   {
     IsBusy = true;
     CoroutineCommResult commResult = new CoroutineCommResult();
-    yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteWordDxlAsync(commResult, 200, 66, 0));
+    yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteWordDxlAsync(commResult, BluetoothBase.ControllerId, 66, 0));
 
     if (commResult.data == COMM_RESULT.RX_SUCCESS)
     {
@@ -256,7 +256,7 @@ public class MotionPacketCommander : MotionCommanderBase
   /// Last known position per servo ID, so it is indexed by ID (0..25), not by position in the ids
   /// array.
   /// </summary>
-  private static int[] presentPosition = new int[26];
+  private static int[] presentPosition = new int[MotionCompiler.JointSlots];
   #region Set/Get Motion
   /// <summary>
   /// Speed is taken from the distance to travel, so every joint arrives at about the same time.
@@ -466,7 +466,7 @@ public class MotionPacketCommander : MotionCommanderBase
       BluetoothBase.PrintData("Write - Offset", offsetPose);
     }
     int[] encodedOffset = new int[offsetPose.Length];
-    byte[] txData = new byte[52];
+    byte[] txData = new byte[MotionCompiler.JointSlots * 2];
     for (int i = 0; i < ids.Length; i++)
     {
       // Negative offsets are encoded as 1024 minus the value, e.g. -5 becomes 1029.
@@ -475,7 +475,7 @@ public class MotionPacketCommander : MotionCommanderBase
       txData[ids[i] * 2 + 1] = Dynamixel.getHighByte(encodedOffset[i]);
     }
     CoroutineCommResult commResult = new CoroutineCommResult();
-    yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteDxlAsnyc(commResult, 200, 100, txData.Length ,txData));
+    yield return StartCoroutine(PlatformPluginsManager.bluetooth.WriteDxlAsnyc(commResult, BluetoothBase.ControllerId, 100, txData.Length ,txData));
     if (commResult.data == COMM_RESULT.TX_FAIL)
     {
       OnError(COMM_RESULT.TX_FAIL);
@@ -484,7 +484,7 @@ public class MotionPacketCommander : MotionCommanderBase
 
   public override IEnumerator GetOffset(int[] ids, CoroutineIntArray retVal)
   {
-    int maxJointCount = 26;
+    int maxJointCount = MotionCompiler.JointSlots;
     // Decoded values are written into the array returned by ZeroPose.
     int[] receivedOffset = MotionCompiler.ZeroPose;
 
@@ -498,7 +498,7 @@ public class MotionPacketCommander : MotionCommanderBase
       {
         yield return new WaitForSeconds(0.25f);
       }
-      yield return StartCoroutine(PlatformPluginsManager.bluetooth.ReadDxlAsync(commResult, 200, 100, maxJointCount * 2, rxData));
+      yield return StartCoroutine(PlatformPluginsManager.bluetooth.ReadDxlAsync(commResult, BluetoothBase.ControllerId, 100, maxJointCount * 2, rxData));
       ++tryCount;
     }
     // Bytes are decoded little-endian; when every read failed, the error is raised and the caller's

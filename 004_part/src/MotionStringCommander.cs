@@ -136,7 +136,7 @@ public class MotionStringCommander : MotionCommanderBase
 
     StringBuilder command = new StringBuilder("go");
     // The "go" command always carries all 26 slots, ordered by ID.
-    for (int i = 0; i < 26; i++)
+    for (int i = 0; i < MotionCompiler.JointSlots; i++)
     {
       if (sendPose[i] < 0)
       {
@@ -293,7 +293,7 @@ public class MotionStringCommander : MotionCommanderBase
 
         // On a CM-200 the model number is ignored and the name is looked up with -1.
         string partName = MotionCommanderBase.ControllerName == "CM-200" ? MotionCompiler.GetModelName(id, -1) : MotionCompiler.GetModelName(id, modelnumber);
-        if (!string.IsNullOrEmpty(partName) && id < 26)
+        if (!string.IsNullOrEmpty(partName) && id < MotionCompiler.JointSlots)
         {
           Joints.Add(new Motion2.Joint(id, partName));
         }
